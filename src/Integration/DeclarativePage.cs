@@ -399,23 +399,4 @@ namespace DSP_Mod_Settings.Integration
             return Mathf.Clamp(28f + chars * 8f, 90f, 200f);
         }
     }
-
-    /// <summary>
-    /// Destroys a dropdown's group together with this component when the group has been moved out from
-    /// under it and so would not be destroyed along with it.
-    /// </summary>
-    internal sealed class DropdownCleanup : MonoBehaviour
-    {
-        /// <summary>
-        /// The dropdown group this component watches.
-        /// </summary>
-        public RectTransform Group;
-
-        private void OnDestroy()
-        {
-            // While the group is still a child, Unity destroys it with this object; only a group
-            // moved elsewhere needs an explicit Destroy.
-            if (Group != null && Group.parent != transform) UnityEngine.Object.Destroy(Group.gameObject);
-        }
-    }
 }
