@@ -1044,7 +1044,8 @@ namespace DSP_Mod_Settings.Integration
 
         private static bool IsNumeric(Type type)
         {
-            // Covers the eleven numeric type codes; char, bool and string are not counted.
+            // Covers the eleven numeric type codes; char, bool, string and enums are not counted.
+            if (type.IsEnum) return false;
             switch (Type.GetTypeCode(type))
             {
                 case TypeCode.Byte:
