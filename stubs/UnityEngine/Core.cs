@@ -128,7 +128,7 @@ namespace UnityEngine
             }
             map[this] = copy;
             Transform t = copy.transform;
-            t.Children.Clear();
+            t.Children = new List<Transform>();
             t.Parent = null;
             foreach (Transform child in transform.Children)
                 child.gameObject.CloneTree(map).transform.SetParent(t, false);
@@ -261,7 +261,7 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        internal readonly List<Transform> Children = new List<Transform>();
+        internal List<Transform> Children = new List<Transform>();
         internal Transform Parent;
 
         public Transform parent { get { return Parent; } set { SetParent(value, true); } }

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using ExampleHost;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DSP_Mod_Settings.Tests
+{
+    /// <summary>One world a run, as the plug-in injects its tab once per process.</summary>
+    public static class World
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "modsettings-" + Guid.NewGuid().ToString("N"));
+        public static readonly StringWriter Log = new StringWriter();
+        private static bool _started;
+
+        public static Transform Page { get { return Host.Window.transform.Find("details/content-modsettings"); } }
+
+        public static void Start()
+        {
+            if (_started) return;
+            _started = true;
+            Console.SetOut(Log);
+            string plugins = Path.Combine(Root, "BepInEx", "plugins", "DeclarativeSample");
+            Directory.CreateDirectory(plugins);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "DeclarativeSample", "page.cfg"), Path.Combine(plugins, "page.cfg"));
+            Host.Start(Root);
+            Host.OpenInstalledMods();
+        }
+
+        public static void Choose(string mod)
+        {
+            Start();
+            Transform nav = Page.Find("modsettings-nav/modsettings-nav-scroll/viewport/content");
+            for (int i = 0; i < nav.childCount; i++)
+                if (nav.GetChild(i).GetComponentInChildren<Text>().text == mod) nav.GetChild(i).GetComponent<Button>().onClick.Invoke();
+            EngineLoop.Step();
+        }
+
+        public static Transform Content { get { return Page.Find("modsettings-scroll/viewport/content"); } }
+
+        public static string[] Texts(Transform root)
+        {
+            return root.GetComponentsInChildren<Text>().Select(t => t.text).Where(t => t.Length > 0).ToArray();
+        }
+
+        public static bool BannerShown
+        {
+            get { return Page.GetComponentsInChildren<Text>().Any(t => t.text.StartsWith("Changes are saved")); }
+        }
+    }
+
+    public class StartTests
+    {
+        [Fact]
+        public void AwakeLogsAndInjectsTheInstalledModsTab()
+        {
+            World.Start();
+            Assert.Contains("Loaded!", World.Log.ToString());
+            Assert.Equal(3, Host.Window.tabButtons.Length);
+            Assert.Equal("Installed Mods", Host.Window.tabButtons[2].GetComponentInChildren<Text>().text);
+            Assert.True(World.Page.gameObject.activeSelf);
+            Host.Window.SetTabIndex(0, false);
+            Assert.False(World.Page.gameObject.activeSelf);
+            Host.Window.tabButtons[2].GetComponent<Button>().onClick.Invoke();
+            Assert.True(World.Page.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void NavigationListsOtherModsSortedByName()
+        {
+            World.Start();
+            Transform nav = World.Page.Find("modsettings-nav/modsettings-nav-scroll/viewport/content");
+            Assert.Equal(new[] { "Declarative Sample", "Plain Sample", "Registering Sample" }, World.Texts(nav));
+            Assert.True(Chainloader.PluginInfos.ContainsKey("com.solvetor.DSP_mod_settings"));
+        }
+    }
+}
