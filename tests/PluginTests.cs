@@ -28,6 +28,7 @@ namespace DSP_Mod_Settings.Tests
             string plugins = Path.Combine(Root, "BepInEx", "plugins", "DeclarativeSample");
             Directory.CreateDirectory(plugins);
             File.Copy(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins", "DeclarativeSample", "page.cfg"), Path.Combine(plugins, "page.cfg"));
+            File.AppendAllText(Path.Combine(plugins, "page.cfg"), "frobnicate now\nentry Gameplay/Speed | Again\nentry Gameplay/Missing | Gone\nentry NoSlash\n");
             Host.Start(Root);
             Host.OpenInstalledMods();
         }
@@ -46,6 +47,48 @@ namespace DSP_Mod_Settings.Tests
         public static string[] Texts(Transform root)
         {
             return root.GetComponentsInChildren<Text>().Select(t => t.text).Where(t => t.Length > 0).ToArray();
+        }
+
+        /// <summary>The control drawn offset siblings after (or before) the label that reads text.</summary>
+        public static T Control<T>(string label, int offset = 1) where T : Component
+        {
+            Transform content = Content;
+            for (int i = 0; i < content.childCount; i++)
+            {
+                Text text = content.GetChild(i).GetComponent<Text>();
+                if (text != null && text.text == label) return content.GetChild(i + offset).GetComponentInChildren<T>();
+            }
+            throw new InvalidOperationException("no row " + label);
+        }
+
+        public static void Type(InputField field, string text)
+        {
+            field.text = text;
+            field.onEndEdit.Invoke(text);
+            EngineLoop.Step();
+        }
+
+        public static void Click(Button button)
+        {
+            button.onClick.Invoke();
+            EngineLoop.Step();
+        }
+
+        public static void Press(KeyCode key)
+        {
+            Input.Press(key);
+            EngineLoop.Step();
+            Input.Release(key);
+        }
+
+        public static string Saved(string guid)
+        {
+            return File.ReadAllText(Path.Combine(Root, "BepInEx", "config", guid + ".cfg"));
+        }
+
+        public static void ClickTab(string title)
+        {
+            Click(Content.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>().text == title));
         }
 
         public static bool BannerShown

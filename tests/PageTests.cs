@@ -1,0 +1,126 @@
+using System.Linq;
+using DSP_Mod_Settings.Integration;
+using ExampleHost;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.UI.Youthcat;
+using Xunit;
+
+namespace DSP_Mod_Settings.Tests
+{
+    public class ConfigEntryPageTests
+    {
+        [Fact]
+        public void ShowsHeaderAndRowsAndSavesAnEditWithTheBanner()
+        {
+            World.Choose("Plain Sample");
+            string[] texts = World.Texts(World.Content);
+            Assert.Equal(new[] { "Plain Sample", "GUID", "example.plain", "Version", "1.0.0", "Assembly", "PlainSample.dll", "Settings (10)", "General" }, texts.Take(9));
+            Assert.False(World.BannerShown);
+            World.Type(World.Control<InputField>("Count"), "7");
+            Assert.Contains("Count = 7", World.Saved("example.plain"));
+            Assert.True(World.BannerShown);
+            World.Choose("Plain Sample");
+            Assert.False(World.BannerShown);
+        }
+
+        [Fact]
+        public void EachControlWritesItsTypeAndRangesClamp()
+        {
+            World.Choose("Plain Sample");
+            World.Control<Toggle>("Enabled").isOn = false;
+            World.Control<UIComboBox>("Quality", -1).selectedIndex = 2;
+            World.Control<UIComboBox>("Size", -1).selectedIndex = 0;
+            World.Type(World.Control<InputField>("Greeting"), "Hi there");
+            InputField speed = World.Control<InputField>("Speed", 2);
+            World.Type(speed, "99");
+            Assert.Equal(5f, World.Control<Slider>("Speed").value);
+            World.Type(speed, "fast");
+            string saved = World.Saved("example.plain");
+            Assert.Contains("Enabled = false", saved);
+            Assert.Contains("Quality = High", saved);
+            Assert.Contains("Size = Small", saved);
+            Assert.Contains("Greeting = Hi there", saved);
+            Assert.Contains("Speed = 5", saved);
+            Assert.Contains("rejected Speed: 'fast'", World.Log.ToString());
+            Assert.Equal("5", speed.text);
+        }
+    }
+
+    public class KeyCaptureTests
+    {
+        [Fact]
+        public void PressedKeyIsStoredAndEscapeRestoresTheCaption()
+        {
+            World.Choose("Plain Sample");
+            Button box = World.Control<Button>("ToggleKey");
+            Text caption = box.GetComponentInChildren<Text>();
+            World.Click(box);
+            Assert.NotEqual("F5", caption.text);
+            World.Press(KeyCode.F7);
+            Assert.Contains("ToggleKey = F7", World.Saved("example.plain"));
+            Assert.Equal("F7", caption.text);
+            World.Click(box);
+            World.Press(KeyCode.Escape);
+            Assert.Equal("F7", caption.text);
+            Assert.Contains("ToggleKey = F7", World.Saved("example.plain"));
+        }
+
+        [Fact]
+        public void CombinationKeepsHeldModifiers()
+        {
+            World.Choose("Plain Sample");
+            World.Click(World.Control<Button>("OpenShortcut"));
+            Input.Press(KeyCode.LeftShift);
+            EngineLoop.Step();
+            World.Press(KeyCode.P);
+            Input.Release(KeyCode.LeftShift);
+            Assert.Contains("OpenShortcut = LeftShift + P", World.Saved("example.plain"));
+        }
+    }
+
+    public class ItemPickerTests
+    {
+        private static Transform Picker { get { return UIRoot.instance.overlayCanvas.transform.Find("modsettings-item-list"); } }
+
+        private static void Press(string caption)
+        {
+            World.Click(Picker.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>() != null && b.GetComponentInChildren<Text>().text == caption));
+        }
+
+        [Fact]
+        public void SingleIdIsPickedBySearchAndRawId()
+        {
+            World.Choose("Plain Sample");
+            Button fuel = World.Control<Button>("FuelId");
+            World.Click(fuel);
+            Assert.Contains("Select an item", World.Texts(Picker));
+            Picker.GetComponentsInChildren<InputField>().First(f => f.name == "search").text = "ingot";
+            string[] shown = World.Texts(Picker);
+            Assert.Contains("Iron Ingot  (1101)", shown);
+            Assert.DoesNotContain("Iron Ore  (1001)", shown);
+            Picker.GetComponentsInChildren<InputField>().First(f => f.name == "id").text = "1002";
+            Press("Use ID");
+            Assert.Null(Picker);
+            Assert.Contains("FuelId = 1002", World.Saved("example.plain"));
+            Assert.Equal("Copper Ore (1002)", fuel.GetComponentInChildren<Text>().text);
+        }
+
+        [Fact]
+        public void ListAppliesSortedIdsAndClosesOnAnotherMod()
+        {
+            World.Choose("Plain Sample");
+            World.Click(World.Control<Button>("BlockedIds"));
+            Assert.Contains("Select items", World.Texts(Picker));
+            Toggle Row(string label) { return Picker.GetComponentsInChildren<Text>().First(t => t.text == label).transform.parent.GetComponentInChildren<Toggle>(); }
+            Assert.True(Row("Copper Ore  (1002)").isOn);
+            Row("Copper Ore  (1002)").isOn = false;
+            Row("Iron Ingot  (1101)").isOn = true;
+            Press("Apply");
+            Assert.Contains("BlockedIds = 1003,1101", World.Saved("example.plain"));
+            World.Click(World.Control<Button>("BlockedIds"));
+            World.Choose("Registering Sample");
+            Assert.Null(Picker);
+        }
+    }
+}
