@@ -123,4 +123,96 @@ namespace DSP_Mod_Settings.Tests
             Assert.Null(Picker);
         }
     }
+
+    public class DeclarativePageTests
+    {
+        [Fact]
+        public void ShowsDeclaredTabsAndRowsWithHintsAndSkipsBadLines()
+        {
+            World.Choose("Declarative Sample");
+            Assert.Equal(new[] { "General", "Gameplay", "Controls", "Misc", "Note" }, World.Texts(World.Content).Skip(7).Take(5));
+            World.ClickTab("Gameplay");
+            string[] texts = World.Texts(World.Content);
+            Assert.Contains("Movement", texts);
+            Assert.Single(texts, "requires restart");
+            Assert.Equal("requires restart", texts.Last());
+            World.Type(World.Control<InputField>("Walking speed", 2), "12");
+            Assert.False(World.BannerShown);
+            World.Control<UIComboBox>("Difficulty", -1).selectedIndex = 2;
+            Assert.True(World.BannerShown);
+            string saved = World.Saved("example.declarative");
+            Assert.Contains("Speed = 10", saved);
+            Assert.Contains("Difficulty = Hard", saved);
+            string log = World.Log.ToString();
+            Assert.Contains("unknown declaration \"frobnicate\"", log);
+            Assert.Contains("an entry needs Section/Key", log);
+            Assert.Contains("entry \"Gameplay/Speed\" declared twice, line ignored", log);
+            Assert.Contains("no config entry \"Gameplay/Missing\", line ignored", log);
+        }
+
+        [Fact]
+        public void KeyHintCapturesIntoAStringEntry()
+        {
+            World.Choose("Declarative Sample");
+            World.ClickTab("Controls");
+            World.Click(World.Control<Button>("Dash keys"));
+            Input.Press(KeyCode.LeftControl);
+            EngineLoop.Step();
+            World.Press(KeyCode.D);
+            Input.Release(KeyCode.LeftControl);
+            Assert.Contains("Dash = Ctrl+D", World.Saved("example.declarative"));
+        }
+    }
+
+    public class RegistrationTests
+    {
+        private static RegisteringSample Sample { get { World.Start(); return Host.Manager.GetComponent<RegisteringSample>(); } }
+
+        [Fact]
+        public void EditsReachTheSetterAndOnlyRestartOptionsShowTheBanner()
+        {
+            World.Choose("Registering Sample");
+            Assert.Equal(new[] { "Main", "More", "Numbers", "Count" }, World.Texts(World.Content).Skip(7).Take(4));
+            World.Type(World.Control<InputField>("Volume"), "0.8");
+            Assert.Equal(0.8f, Sample.Volume);
+            Assert.False(World.BannerShown);
+            World.Type(World.Control<InputField>("Count"), "5");
+            Assert.Equal(5, Sample.Count);
+            Assert.True(World.BannerShown);
+            World.Type(World.Control<InputField>("Level", 2), "50");
+            Assert.Equal(10, Sample.Level);
+        }
+
+        [Fact]
+        public void SecondTabDrawsTextSelectionAndKeyRows()
+        {
+            World.Choose("Registering Sample");
+            World.ClickTab("More");
+            World.Type(World.Control<InputField>("Title"), "Renamed");
+            World.Control<UIComboBox>("Mode", -1).selectedIndex = 0;
+            World.Click(World.Control<Button>("Key"));
+            World.Press(KeyCode.F9);
+            Assert.Equal("Renamed", Sample.Title);
+            Assert.Equal("Slow", Sample.Mode);
+            Assert.Equal("F9", Sample.Key);
+        }
+
+        [Fact]
+        public void BadArgumentsWarnAndRegisterNothing()
+        {
+            World.Start();
+            ModSettingsApi.RegisterTab("", "Ghost").Group("Ghosts").Int("Ghost", () => 1, v => { });
+            ModSettingsApi.RegisterTab("example.registering", "Main").Group("").Int("Ghost", () => 1, v => { });
+            ModSettingsApi.RegisterTab("example.registering", "Main").Group("Numbers").Int("Ghost", null, v => { });
+            ModSettingsApi.RegisterTab("example.registering", "Main").Group("Numbers").Selection("Ghost", () => "a", v => { }, null);
+            string log = World.Log.ToString();
+            Assert.Contains("RegisterTab needs a non-empty mod GUID and title; call ignored.", log);
+            Assert.Contains("Group needs a non-empty title; call ignored.", log);
+            Assert.Contains("Int('Ghost') ignored: a label and both get/set are required.", log);
+            Assert.Contains("Selection('Ghost') ignored: an options array is required.", log);
+            World.Choose("Registering Sample");
+            Assert.DoesNotContain("Ghost", World.Texts(World.Content));
+            Assert.DoesNotContain("Ghosts", World.Texts(World.Content));
+        }
+    }
 }

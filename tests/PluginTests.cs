@@ -52,13 +52,10 @@ namespace DSP_Mod_Settings.Tests
         /// <summary>The control drawn offset siblings after (or before) the label that reads text.</summary>
         public static T Control<T>(string label, int offset = 1) where T : Component
         {
-            Transform content = Content;
-            for (int i = 0; i < content.childCount; i++)
-            {
-                Text text = content.GetChild(i).GetComponent<Text>();
-                if (text != null && text.text == label) return content.GetChild(i + offset).GetComponentInChildren<T>();
-            }
-            throw new InvalidOperationException("no row " + label);
+            Transform row = Content.GetComponentsInChildren<Text>().First(t => t.text == label).transform;
+            int i = 0;
+            while (row.parent.GetChild(i) != row) i++;
+            return row.parent.GetChild(i + offset).GetComponentInChildren<T>();
         }
 
         public static void Type(InputField field, string text)
