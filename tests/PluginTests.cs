@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
+using BepInEx;
 using BepInEx.Bootstrap;
+using DSP_Mod_Settings.Integration;
+using HarmonyLib;
 using ExampleHost;
 using UnityEngine;
 using UnityEngine.UI;
@@ -100,7 +104,10 @@ namespace DSP_Mod_Settings.Tests
         public void AwakeLogsAndInjectsTheInstalledModsTab()
         {
             World.Start();
-            Assert.Contains("Loaded!", World.Log.ToString());
+            string log = World.Log.ToString();
+            Assert.Contains("Loaded!", log);
+            Assert.Contains("==== UI PROBE: cloned page (vanilla rows) ====", log);
+            Assert.Contains("==== UI PROBE: tab-line ====", log);
             Assert.Equal(3, Host.Window.tabButtons.Length);
             Assert.Equal("Installed Mods", Host.Window.tabButtons[2].GetComponentInChildren<Text>().text);
             Assert.True(World.Page.gameObject.activeSelf);
@@ -117,6 +124,43 @@ namespace DSP_Mod_Settings.Tests
             Transform nav = World.Page.Find("modsettings-nav/modsettings-nav-scroll/viewport/content");
             Assert.Equal(new[] { "Declarative Sample", "Plain Sample", "Registering Sample" }, World.Texts(nav));
             Assert.True(Chainloader.PluginInfos.ContainsKey("com.solvetor.DSP_mod_settings"));
+        }
+
+        [Fact]
+        public void QuitShutsThePickerAndDestroyUnpatches()
+        {
+            World.Choose("Plain Sample");
+            World.Click(World.Control<Button>("FuelId"));
+            Transform picker = UIRoot.instance.overlayCanvas.transform.Find("modsettings-item-list");
+            EngineLoop.Quit();
+            picker.GetComponentsInChildren<InputField>().First(f => f.name == "id").text = "2001";
+            World.Click(picker.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>()?.text == "Use ID"));
+            Assert.DoesNotContain("FuelId = 2001", World.Saved("example.plain"));
+            typeof(ItemListWindow).GetField("_quitting", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            UnityEngine.Object.Destroy(picker.gameObject);
+
+            var open = AccessTools.Method(typeof(UIOptionWindow), "_OnOpen");
+            Assert.NotEmpty(Harmony.GetPatchInfo(open).Postfixes);
+            UnityEngine.Object.Destroy(Host.Manager.GetComponent<DSP_Mod_Settings_Plugin>());
+            EngineLoop.Step();
+            Assert.Empty(Harmony.GetPatchInfo(open)?.Postfixes ?? new List<Patch>().AsReadOnly());
+            Host.Manager.AddComponent<DSP_Mod_Settings_Plugin>();
+            Assert.NotEmpty(Harmony.GetPatchInfo(open).Postfixes);
+        }
+
+        [Fact]
+        public void EmptyTableShowsTheNoModMessage()
+        {
+            World.Start();
+            var saved = new Dictionary<string, PluginInfo>(Chainloader.PluginInfos);
+            foreach (string guid in saved.Keys) if (guid != "com.solvetor.DSP_mod_settings") Chainloader.PluginInfos.Remove(guid);
+            var page = (RectTransform)new GameObject("content-empty").transform;
+            try { OptionTabBuilder.Build(page); }
+            finally { foreach (var pair in saved) Chainloader.PluginInfos[pair.Key] = pair.Value; }
+            Assert.Contains("No other mod was loaded by BepInEx.", World.Texts(page));
+            Assert.Empty(page.Find("modsettings-nav/modsettings-nav-scroll/viewport/content").GetComponentsInChildren<Button>());
+            for (int i = World.Page.childCount - 1; i >= 0; i--) World.Page.GetChild(i).SetParent(null, false);
+            OptionTabBuilder.Build((RectTransform)World.Page);
         }
     }
 }
