@@ -124,6 +124,10 @@ namespace DSP_Mod_Settings.Tests
             Transform nav = World.Page.Find("modsettings-nav/modsettings-nav-scroll/viewport/content");
             Assert.Equal(new[] { "Declarative Sample", "Plain Sample", "Registering Sample" }, World.Texts(nav));
             Assert.True(Chainloader.PluginInfos.ContainsKey("com.solvetor.DSP_mod_settings"));
+            World.Choose("Plain Sample");
+            Assert.Equal("Plain Sample", World.Texts(World.Content)[0]);
+            Color[] tints = nav.GetComponentsInChildren<Button>().Select(b => b.targetGraphic.color).ToArray();
+            Assert.Equal(new[] { UiFactory.ButtonColor, UiFactory.ButtonActiveColor, UiFactory.ButtonColor }, tints);
         }
 
         [Fact]
