@@ -179,6 +179,9 @@ namespace DSP_Mod_Settings.Tests
             World.Type(World.Control<InputField>("Count"), "5");
             Assert.Equal(5, Sample.Count);
             Assert.True(World.BannerShown);
+            World.Type(World.Control<InputField>("Count"), "lots");
+            Assert.Equal(5, Sample.Count);
+            Assert.Contains("rejected Count: 'lots'", World.Log.ToString());
             World.Type(World.Control<InputField>("Level", 2), "50");
             Assert.Equal(10, Sample.Level);
         }

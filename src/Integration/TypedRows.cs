@@ -54,15 +54,9 @@ namespace DSP_Mod_Settings.Integration
                 InstalledModsPage.FieldWidth, FieldHeight, Read(option), null);
             field.onEndEdit.AddListener(delegate(string text)
             {
-                if (_syncing) return;
-                double parsed;
-                if (!InstalledModsPage.TryParse(text, out parsed))
-                {
-                    DSP_Mod_Settings_Plugin.Log.LogWarning("[ModSettings] rejected " + option.Label + ": '" + text + "'");
-                    InstalledModsPage.ShowNumber(field, Read(option));
-                    return;
-                }
-                InstalledModsPage.ShowNumber(field, Write(option, (float)parsed));
+                float parsed;
+                if (_syncing || !Parse(option, field, text, out parsed)) return;
+                InstalledModsPage.ShowNumber(field, Write(option, parsed));
             });
             return y + InstalledModsPage.RowHeight;
         }
@@ -88,15 +82,9 @@ namespace DSP_Mod_Settings.Integration
             });
             field.onEndEdit.AddListener(delegate(string text)
             {
-                if (_syncing) return;
-                double parsed;
-                if (!InstalledModsPage.TryParse(text, out parsed))
-                {
-                    DSP_Mod_Settings_Plugin.Log.LogWarning("[ModSettings] rejected " + option.Label + ": '" + text + "'");
-                    InstalledModsPage.ShowNumber(field, Read(option));
-                    return;
-                }
-                float written = Write(option, (float)parsed);
+                float parsed;
+                if (_syncing || !Parse(option, field, text, out parsed)) return;
+                float written = Write(option, parsed);
                 InstalledModsPage.ShowNumber(field, written);
                 _syncing = true;
                 try { slider.value = written; }
@@ -165,6 +153,18 @@ namespace DSP_Mod_Settings.Integration
         private static void Label(Transform parent, RegistrationRegistry.RegisteredOption option, float y)
         {
             UiFactory.Label(parent, option.Label, 16f, y, InstalledModsPage.LabelWidth, 15, false, UiFactory.MutedColor);
+        }
+
+        /// <summary>Text that is no number is logged, and the field goes back to the option's value.</summary>
+        private static bool Parse(RegistrationRegistry.RegisteredOption option, InputField field, string text, out float value)
+        {
+            double parsed;
+            bool ok = InstalledModsPage.TryParse(text, out parsed);
+            value = (float)parsed;
+            if (ok) return true;
+            DSP_Mod_Settings_Plugin.Log.LogWarning("[ModSettings] rejected " + option.Label + ": '" + text + "'");
+            InstalledModsPage.ShowNumber(field, Read(option));
+            return false;
         }
 
         private static float Read(RegistrationRegistry.RegisteredOption option)
