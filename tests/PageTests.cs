@@ -1,4 +1,6 @@
 using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using DSP_Mod_Settings.Integration;
 using ExampleHost;
 using UnityEngine;
@@ -44,6 +46,22 @@ namespace DSP_Mod_Settings.Tests
             Assert.Contains("Speed = 5", saved);
             Assert.Contains("rejected Speed: 'fast'", World.Log.ToString());
             Assert.Equal("5", speed.text);
+        }
+
+        [Fact]
+        public void LeavingAFieldUneditedKeepsAValueItShowsShortened()
+        {
+            World.Start();
+            ConfigEntryBase Entry(string key) { return Chainloader.PluginInfos["example.plain"].Instance.Config.First(p => p.Key.Key == key).Value; }
+            string letter = "Dear reader,\n" + new string('x', 200);
+            Entry("Greeting").BoxedValue = letter;
+            Entry("Speed").BoxedValue = 1.23456f;
+            World.Choose("Plain Sample");
+            InputField greeting = World.Control<InputField>("Greeting"), speed = World.Control<InputField>("Speed", 2);
+            World.Type(greeting, greeting.text);
+            World.Type(speed, speed.text);
+            Assert.Equal(letter, Entry("Greeting").BoxedValue);
+            Assert.Equal(1.23456f, Entry("Speed").BoxedValue);
         }
     }
 
@@ -95,6 +113,11 @@ namespace DSP_Mod_Settings.Tests
             Button fuel = World.Control<Button>("FuelId");
             World.Click(fuel);
             Assert.Contains("Select an item", World.Texts(Picker));
+            // As in Unity, a click goes to the nearest button above what it hits: the body keeps it.
+            Transform hit = Picker.GetComponentsInChildren<Text>().First(t => t.text == "Select an item").transform;
+            while (hit.GetComponent<Button>() == null) hit = hit.parent;
+            World.Click(hit.GetComponent<Button>());
+            Assert.NotNull(Picker);
             Picker.GetComponentsInChildren<InputField>().First(f => f.name == "search").text = "ingot";
             string[] shown = World.Texts(Picker);
             Assert.Contains("Iron Ingot  (1101)", shown);
@@ -171,9 +194,13 @@ namespace DSP_Mod_Settings.Tests
         [Fact]
         public void EditsReachTheSetterAndOnlyRestartOptionsShowTheBanner()
         {
+            Sample.Volume = 0.12345f;
             World.Choose("Registering Sample");
             Assert.Equal(new[] { "Main", "More", "Numbers", "Count" }, World.Texts(World.Content).Skip(7).Take(4));
-            World.Type(World.Control<InputField>("Volume"), "0.8");
+            InputField volume = World.Control<InputField>("Volume");
+            World.Type(volume, volume.text);
+            Assert.Equal(0.12345f, Sample.Volume);
+            World.Type(volume, "0.8");
             Assert.Equal(0.8f, Sample.Volume);
             Assert.False(World.BannerShown);
             World.Type(World.Control<InputField>("Count"), "5");

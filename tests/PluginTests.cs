@@ -118,6 +118,16 @@ namespace DSP_Mod_Settings.Tests
         }
 
         [Fact]
+        public void ThemeFontReplacesAFallbackReadBeforeIt()
+        {
+            World.Start();
+            typeof(UiFactory).GetField("_font", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Assert.True(UiFactory.IsReady);
+            UiFactory.AdoptTheme((RectTransform)World.Page);
+            Assert.Equal("SAIRASB", UiFactory.Label(new GameObject("probe").transform, "x", 0f, 0f, 10f).font.name);
+        }
+
+        [Fact]
         public void NavigationListsOtherModsSortedByName()
         {
             World.Start();

@@ -587,6 +587,13 @@ namespace DSP_Mod_Settings.Integration
                     return;
                 }
 
+                // A number that shows as the stored value is no edit: the field rounds it, so
+                // writing it back would change the stored value.
+                if (FormatNumber((float)parsed) == FormatNumber(ToSingle(entry.BoxedValue)))
+                {
+                    return;
+                }
+
                 float written = WriteNumber(entry, (float)parsed, min, max);
                 ShowNumber(capturedField, written);
                 // The slider is moved under _syncing after a typed value, so its onValueChanged
@@ -616,6 +623,13 @@ namespace DSP_Mod_Settings.Integration
                     DSP_Mod_Settings_Plugin.Log.LogWarning("[ModSettings] rejected " + entry.Definition.Key
                         + ": '" + text + "'");
                     ShowNumber(capturedField, ToSingle(entry.BoxedValue));
+                    return;
+                }
+
+                // A number that shows as the stored value is no edit: the field rounds it, so
+                // writing it back would change the stored value.
+                if (FormatNumber((float)parsed) == FormatNumber(ToSingle(entry.BoxedValue)))
+                {
                     return;
                 }
 
@@ -700,6 +714,13 @@ namespace DSP_Mod_Settings.Integration
             field.onEndEdit.AddListener(delegate (string text)
             {
                 if (_syncing)
+                {
+                    return;
+                }
+
+                // Text left as shown is no edit: the shown form may be cut or flattened, so writing
+                // it back would replace the stored value.
+                if (text == Serialized(entry))
                 {
                     return;
                 }

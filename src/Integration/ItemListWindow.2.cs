@@ -126,6 +126,9 @@ namespace DSP_Mod_Settings.Integration
                 panelImage.color = new Color(0.05f, 0.07f, 0.09f, 0.98f);
                 panelImage.raycastTarget = true;
             }
+            // The panel takes its own clicks, so a click on it does not go up to the dimmer's
+            // button and close the selector.
+            panel.gameObject.AddComponent<Button>().transition = Selectable.Transition.None;
 
             UiFactory.Label(panel, multiSelect ? "Select items" : "Select an item",
                 16f, 10f, 500f, fontSize: 20, bold: true, color: UiFactory.TextColor);

@@ -175,6 +175,9 @@ namespace DSP_Mod_Settings.Integration
                 bodyImg.color = new Color(0.05f, 0.07f, 0.09f, 0.98f);
                 bodyImg.raycastTarget = true;
             }
+            // The body takes its own clicks, so a click on it does not go up to the backdrop's
+            // button and close the picker.
+            body.gameObject.AddComponent<Button>().transition = Selectable.Transition.None;
 
             UiFactory.Label(body, multiSelect ? "Select items" : "Select an item", 16f, 10f, 500f, 20, true, UiFactory.TextColor);
             UiFactory.Button(body, "X", PanelWidth - HeaderHeight - 16f, 8f, HeaderHeight, HeaderHeight, Close, false);

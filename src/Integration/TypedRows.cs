@@ -155,13 +155,16 @@ namespace DSP_Mod_Settings.Integration
             UiFactory.Label(parent, option.Label, 16f, y, InstalledModsPage.LabelWidth, 15, false, UiFactory.MutedColor);
         }
 
-        /// <summary>Text that is no number is logged, and the field goes back to the option's value.</summary>
+        /// <summary>
+        /// Text that is no number is logged, and the field goes back to the option's value. A number
+        /// that shows as the option's value is no edit: the field rounds it, so it is not written.
+        /// </summary>
         private static bool Parse(RegistrationRegistry.RegisteredOption option, InputField field, string text, out float value)
         {
             double parsed;
             bool ok = InstalledModsPage.TryParse(text, out parsed);
             value = (float)parsed;
-            if (ok) return true;
+            if (ok) return InstalledModsPage.FormatNumber(value) != InstalledModsPage.FormatNumber(Read(option));
             DSP_Mod_Settings_Plugin.Log.LogWarning("[ModSettings] rejected " + option.Label + ": '" + text + "'");
             InstalledModsPage.ShowNumber(field, Read(option));
             return false;

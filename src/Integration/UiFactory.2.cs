@@ -156,13 +156,9 @@ namespace DSP_Mod_Settings.Integration
         {
             get
             {
-                if (_font == null)
-                {
-                    // May stay null; it is then retried on every read.
-                    _font = LoadBuiltinFont();
-                }
-
-                return _font;
+                // Not stored, so a later AdoptTheme still takes the game's font; the fallback is
+                // loaded again on every read until then.
+                return _font != null ? _font : LoadBuiltinFont();
             }
         }
 
@@ -186,7 +182,7 @@ namespace DSP_Mod_Settings.Integration
             var labelSample = FindIn<UI.Text>(roots);
             if (labelSample != null)
             {
-                // A font already held, from AdoptFontFrom or the Font fallback, is kept.
+                // A font already held, from AdoptFontFrom, is kept.
                 if (_font == null)
                 {
                     _font = labelSample.font;

@@ -55,7 +55,7 @@ namespace DSP_Mod_Settings.Integration
         // Theme, adopted from vanilla when available and fixed otherwise.
         private static Sprite _white;
         /// <summary>
-        /// Null until AdoptTheme, AdoptFontFrom or the Font getter fills it. Both adopt methods
+        /// Null until AdoptTheme or AdoptFontFrom fills it. Both adopt methods
         /// only set it while it is still null, so the first font found is kept for the rest of the
         /// session.
         /// </summary>
@@ -121,7 +121,7 @@ namespace DSP_Mod_Settings.Integration
         public static int HandleTextSize { get { return _handleTextSize > 0 ? _handleTextSize : 13; } }
         /// <summary>
         /// Reading this forces the lazy creation of the white sprite and, when no font was adopted,
-        /// the builtin font load. It stays false only if no font could be found at all.
+        /// a builtin font load. It stays false only if no font could be found at all.
         /// </summary>
         public static bool IsReady { get { return White != null && Font != null; } }
 
@@ -146,18 +146,15 @@ namespace DSP_Mod_Settings.Integration
         }
 
         /// <summary>
-        /// Falls back to a builtin font only when none was adopted. It can still return null when
+        /// Falls back to a builtin font only while none was adopted; the fallback is not kept, so
+        /// a later AdoptTheme still takes the game's font. It can still return null when
         /// LoadBuiltinFont finds nothing, and IsReady then reports false.
         /// </summary>
         private static Font Font
         {
             get
             {
-                if (_font == null)
-                {
-                    _font = LoadBuiltinFont();
-                }
-                return _font;
+                return _font != null ? _font : LoadBuiltinFont();
             }
         }
 
