@@ -69,7 +69,7 @@ namespace DSP_Mod_Settings.Integration
 
             // This returned count, not the size of ModOptionsRegistry.All, decides below between
             // selecting the first mod and showing the empty message.
-            int knowledgeable = ModOptionsRegistry.LoadInstalledMods();
+            int count = ModOptionsRegistry.LoadInstalledMods();
 
             NavButtons.Clear();
             float navHeight = pageHeight - Top * 2f;
@@ -114,7 +114,7 @@ namespace DSP_Mod_Settings.Integration
                 : 0f;
             navContent.sizeDelta = new Vector2(0f, Mathf.Max(navContentHeight, navHeight));
 
-            if (knowledgeable > 0)
+            if (count > 0)
             {
                 // The first entry is opened at once so the right side is never blank when mods are
                 // present.
