@@ -134,8 +134,7 @@ namespace DSP_Mod_Settings.Patches
 
             UiFactory.AdoptTheme(page);
             UiProbe.Dump(page, "cloned page (vanilla rows)", 10);
-            var tabLineForDump = FindObject(TabLinePath, TabLineFallbackPath);
-            if (tabLineForDump != null) UiProbe.Dump(tabLineForDump.transform, "tab-line", 3);
+            UiProbe.Dump(tabLine, "tab-line", 3);
 
             // Empty the clone, keeping only the revert button.
             for (var i = page.childCount - 1; i >= 0; i--)
@@ -175,8 +174,8 @@ namespace DSP_Mod_Settings.Patches
 
         private static Transform FindTabLine()
         {
-            var page = FindObject(TabLinePath, TabLineFallbackPath);
-            return page == null ? null : page.transform;
+            var tabLine = FindObject(TabLinePath, TabLineFallbackPath);
+            return tabLine == null ? null : tabLine.transform;
         }
 
         private static GameObject FindObject(params string[] paths)
