@@ -8,7 +8,7 @@ using HarmonyLib;
 namespace DSP_Mod_Settings
 {
     // Tell BepInEx this is a plugin...
-    [BepInPlugin("com.solvetor.DSP_mod_settings", "DSP_mod_settings", "0.2.3")]
+    [BepInPlugin(ManifesteInfos.GUID, ManifesteInfos.PluginName, "0.2.3")]
     // ...and that it only loads inside the game process.
     [BepInProcess("DSPGAME.exe")]
     public class DSP_Mod_Settings_Plugin : BaseUnityPlugin
@@ -25,7 +25,7 @@ namespace DSP_Mod_Settings
             // stays assigned for later warnings.
             try
             {
-                _harmony = new Harmony("com.solvetor.DSP_mod_settings");
+                _harmony = new Harmony(ManifesteInfos.GUID);
                 // Patches only the members of OptionWindowPatch, not every patch class in the
                 // assembly.
                 _harmony.PatchAll(typeof(OptionWindowPatch));

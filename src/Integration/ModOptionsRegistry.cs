@@ -47,8 +47,7 @@ namespace DSP_Mod_Settings.Integration
                     }
 
                     // Skips this settings add-on's own entry by its GUID.
-                    if (string.Equals(info.Metadata.GUID, "com.solvetor.DSP_mod_settings",
-                            StringComparison.Ordinal))
+                    if (string.Equals(info.Metadata.GUID, ManifesteInfos.GUID, StringComparison.Ordinal))
                     {
                         continue;
                     }
