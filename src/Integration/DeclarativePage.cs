@@ -19,7 +19,7 @@ using UnityEngine.UI;
 namespace DSP_Mod_Settings.Integration
 {
     /// <summary>
-    /// Everything a page.cfg declares, rendered with the same entry rows the Install mod page uses.
+    /// Everything a page.cfg declares, rendered with the same entry rows as InstalledModsPage.
     ///   Tabs   — every `tab` is one button in the tab strip, rows wrap onto more strip rows as needed.
     ///   Groups — `group` names subdivide a tab; each group is drawn under its title, one after another.
     ///   Order  — the `General` tab is moved first; every other tab, its groups and their options keep
@@ -95,7 +95,7 @@ namespace DSP_Mod_Settings.Integration
                 // Silence here is indistinguishable from a mod that declares no setting, so say which it is.
                 UiFactory.Label(parent, info.Instance == null
                     ? "Settings unavailable: the plugin has no live instance."
-                    : "This mod has no BepInEx config file.", 0, y, 760, 16, false, UiFactory.MutedColor);
+                    : "This mod has no BepInEx config file.", 0, y, InstalledModsPage.PageWidth, 16, false, UiFactory.MutedColor);
                 // A single-line message advances y by one tab height.
                 return y + TabHeight;
             }
@@ -155,7 +155,7 @@ namespace DSP_Mod_Settings.Integration
 
             if (_tabs.Count == 0)
             {
-                UiFactory.Label(parent, "This mod declares no setting.", 0, y, 760, 16, false, UiFactory.MutedColor);
+                UiFactory.Label(parent, "This mod declares no setting.", 0, y, InstalledModsPage.PageWidth, 16, false, UiFactory.MutedColor);
                 return y + TabHeight;
             }
 
@@ -172,7 +172,7 @@ namespace DSP_Mod_Settings.Integration
                 float width = TabWidth(tab.Title);
                 // The x > 0 test keeps the first button of each row from wrapping onto a row of
                 // its own.
-                if (x > 0 && x + width > 760)
+                if (x > 0 && x + width > InstalledModsPage.PageWidth)
                 {
                     x = 0;
                     line++;
@@ -186,9 +186,9 @@ namespace DSP_Mod_Settings.Integration
                 _buttons[i] = button;
                 x += width + TabGap;
             }
-            _areaTop = y + rows * TabRowHeight + TabGap;
+            _areaTop = y + rows * TabRowHeight + AreaGap;
             // Created with height 0; ShowTab sets its real size.
-            _area = UiFactory.Panel(parent, "declarative-groups", 0, _areaTop, 760, 0, false);
+            _area = UiFactory.Panel(parent, "declarative-groups", 0, _areaTop, InstalledModsPage.PageWidth, 0, false);
             // Draws the first tab and fills _areaHeight, which the return value below depends on.
             ShowTab(0, _generation);
             return _areaTop + _areaHeight;
@@ -292,14 +292,14 @@ namespace DSP_Mod_Settings.Integration
             }
             float height = RenderTab(_area, _tabs[index]);
             _areaHeight = height;
-            _area.sizeDelta = new Vector2(760, height);
+            _area.sizeDelta = new Vector2(InstalledModsPage.PageWidth, height);
             _active = index;
             if (_content != null)
             {
                 // For example, with _areaTop 42 and a 300-unit tab, the content becomes 358 tall,
                 // and never less than 100.
-                float excess = Mathf.Max(_areaTop + height + 16f, MinSurface);
-                _content.sizeDelta = new Vector2(0, excess);
+                float required = Mathf.Max(_areaTop + height + 16f, MinSurface);
+                _content.sizeDelta = new Vector2(0, required);
             }
             for (int i = 0; i < _buttons.Length; i++)
             {
@@ -323,7 +323,7 @@ namespace DSP_Mod_Settings.Integration
             {
                 if (g > 0) y += GroupGap;
                 var group = tab.Groups[g];
-                UiFactory.Label(parent, group.Title, 0, y, 760, 18, true, UiFactory.TextColor);
+                UiFactory.Label(parent, group.Title, 0, y, InstalledModsPage.PageWidth, 18, true, UiFactory.TextColor);
                 y += GroupTitleHeight;
                 var options = group.Options;
                 for (int i = 0; i < options.Count; i++)
@@ -379,7 +379,7 @@ namespace DSP_Mod_Settings.Integration
             for (int i = 0; i < _tabs.Count; i++)
             {
                 float width = TabWidth(_tabs[i].Title);
-                if (x > 0 && x + width > 760)
+                if (x > 0 && x + width > InstalledModsPage.PageWidth)
                 {
                     rows++;
                     x = 0;

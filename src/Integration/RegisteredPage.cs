@@ -65,7 +65,7 @@ namespace DSP_Mod_Settings.Integration
 
             if (_tabs.Count == 0)
             {
-                UiFactory.Label(parent, "This mod registers no tab.", 0f, y, 760f, 16, false,
+                UiFactory.Label(parent, "This mod registers no tab.", 0f, y, InstalledModsPage.PageWidth, 16, false,
                     UiFactory.MutedColor);
                 // Reserves one tab-height (30 px) for the message line.
                 return y + TabHeight;
@@ -83,7 +83,7 @@ namespace DSP_Mod_Settings.Integration
                 float width = TabWidth(tab.Title);
                 // The x > 0 test keeps a button wider than the row at the start of the current row
                 // instead of leaving an empty row before it.
-                if (x > 0f && x + width > 760f)
+                if (x > 0f && x + width > InstalledModsPage.PageWidth)
                 {
                     x = 0f;
                     row++;
@@ -101,7 +101,7 @@ namespace DSP_Mod_Settings.Integration
             // Created after the row so that it comes later in the hierarchy.
             _areaTop = y + rows * TabRowHeight + AreaGap;
             // Created with zero height; ShowTab sets its real size once the groups are rendered.
-            _area = UiFactory.Panel(parent, "tab-groups", 0f, _areaTop, 760f, 0f);
+            _area = UiFactory.Panel(parent, "tab-groups", 0f, _areaTop, InstalledModsPage.PageWidth, 0f);
             ShowTab(0, mod);
             // _areaHeight was set by ShowTab(0, mod) just above, so the value returned is the
             // bottom of the first tab's content.
@@ -130,7 +130,7 @@ namespace DSP_Mod_Settings.Integration
 
             float height = RenderGroups(_area, _tabs[index]);
             _areaHeight = height;
-            _area.sizeDelta = new Vector2(760f, height);
+            _area.sizeDelta = new Vector2(InstalledModsPage.PageWidth, height);
             _active = index;
 
             if (_content != null)
@@ -163,7 +163,7 @@ namespace DSP_Mod_Settings.Integration
 
             if (groups.Count == 0)
             {
-                UiFactory.Label(parent, "This tab has no group.", 0f, 0f, 760f, 16, false,
+                UiFactory.Label(parent, "This tab has no group.", 0f, 0f, InstalledModsPage.PageWidth, 16, false,
                     UiFactory.MutedColor);
                 return MessageRowHeight;
             }
@@ -174,7 +174,7 @@ namespace DSP_Mod_Settings.Integration
                 // The 18 px gap goes only between groups, never above the first one.
                 if (gi > 0) y += GroupGap;
                 RegistrationRegistry.RegisteredGroup group = groups[gi];
-                UiFactory.Label(parent, group.Title, 0f, y, 760f, 18, true, UiFactory.TextColor);
+                UiFactory.Label(parent, group.Title, 0f, y, InstalledModsPage.PageWidth, 18, true, UiFactory.TextColor);
                 y += GroupTitleHeight;
 
                 List<RegistrationRegistry.RegisteredOption> options =
@@ -200,7 +200,7 @@ namespace DSP_Mod_Settings.Integration
             for (int i = 0; i < _tabs.Count; i++)
             {
                 float width = TabWidth(_tabs[i].Title);
-                if (x > 0f && x + width > 760f)
+                if (x > 0f && x + width > InstalledModsPage.PageWidth)
                 {
                     rows++;
                     x = 0f;
