@@ -37,8 +37,7 @@ namespace DSP_Mod_Settings
                 // without null checks and register nothing.
                 return new TabHandle(null);
             }
-            var tab = GetOrCreateTab(modGuid, title, order);
-            return new TabHandle(tab);
+            return new TabHandle(GetOrCreateTab(modGuid, title, order));
         }
 
         internal static void Warn(string message)
@@ -122,16 +121,14 @@ namespace DSP_Mod_Settings
         {
             if (!Valid(label, get != null, set != null, "Int"))
                 return this;
-            Func<int> read = get;
-            Action<int> write = set;
             var opt = NewOption(OptionKind.Int, label, requiresRestart);
             // Whole is set only by the two integer kinds, never by Float or FloatRange.
             opt.Whole = true;
-            opt.GetNumber = () => read();
+            opt.GetNumber = () => get();
             // Rounds half away from zero, so 2.5 becomes 3 and -2.5 becomes -3 rather than the
             // default banker's 2 and -2. The value arrives through the same float path as Float,
             // so integers past 16,777,216 cannot all be represented exactly.
-            opt.SetNumber = value => write((int)Math.Round(value, MidpointRounding.AwayFromZero));
+            opt.SetNumber = value => set((int)Math.Round(value, MidpointRounding.AwayFromZero));
             Store(opt);
             return this;
         }
@@ -151,11 +148,9 @@ namespace DSP_Mod_Settings
         {
             if (!Valid(label, get != null, set != null, "Float"))
                 return this;
-            Func<float> read = get;
-            Action<float> write = set;
             var opt = NewOption(OptionKind.Float, label, requiresRestart);
-            opt.GetNumber = () => read();
-            opt.SetNumber = value => write(value);
+            opt.GetNumber = () => get();
+            opt.SetNumber = value => set(value);
             Store(opt);
             return this;
         }
@@ -180,16 +175,14 @@ namespace DSP_Mod_Settings
             // Example: (10, 2) becomes (2, 10), and (5, 5) becomes (5, 6), so the range always
             // holds at least two whole values.
             NormaliseRange(ref min, ref max);
-            Func<int> read = get;
-            Action<int> write = set;
             var opt = NewOption(OptionKind.IntRange, label, requiresRestart);
             opt.Whole = true;
             // Only the range kinds overwrite Min and Max; every other kind keeps the infinite
             // bounds set by NewOption.
             opt.Min = min;
             opt.Max = max;
-            opt.GetNumber = () => read();
-            opt.SetNumber = value => write((int)Math.Round(value, MidpointRounding.AwayFromZero));
+            opt.GetNumber = () => get();
+            opt.SetNumber = value => set((int)Math.Round(value, MidpointRounding.AwayFromZero));
             Store(opt);
             return this;
         }
@@ -221,13 +214,11 @@ namespace DSP_Mod_Settings
             // A zero-width range gets one unit of width: (3, 3) becomes (3, 4). Bounds that are
             // NaN compare false here and pass through unchanged.
             if (max <= min) max = min + 1f;
-            Func<float> read = get;
-            Action<float> write = set;
             var opt = NewOption(OptionKind.FloatRange, label, requiresRestart);
             opt.Min = min;
             opt.Max = max;
-            opt.GetNumber = () => read();
-            opt.SetNumber = value => write(value);
+            opt.GetNumber = () => get();
+            opt.SetNumber = value => set(value);
             Store(opt);
             return this;
         }
@@ -252,11 +243,9 @@ namespace DSP_Mod_Settings
         {
             if (!Valid(label, get != null, set != null, "Text"))
                 return this;
-            Func<string> read = get;
-            Action<string> write = set;
             var opt = NewOption(OptionKind.Text, label, requiresRestart);
-            opt.GetText = () => read();
-            opt.SetText = value => write(value);
+            opt.GetText = () => get();
+            opt.SetText = value => set(value);
             Store(opt);
             return this;
         }
@@ -290,8 +279,6 @@ namespace DSP_Mod_Settings
                     ModSettingsApi.Warn("Selection('" + label + "') ignored: an options array is required.");
                 return this;
             }
-            Func<string> read = get;
-            Action<string> write = set;
             // A copy, so later edits to the caller's array do not change the list. Strings are
             // immutable, so a shallow copy is enough. An empty array is accepted, and entries are
             // not checked for null.
@@ -301,8 +288,8 @@ namespace DSP_Mod_Settings
             opt.Options = optionsCopy;
             // The current value is not checked against Options here; get may return a string
             // outside the list.
-            opt.GetText = () => read();
-            opt.SetText = value => write(value);
+            opt.GetText = () => get();
+            opt.SetText = value => set(value);
             Store(opt);
             return this;
         }
@@ -361,11 +348,9 @@ namespace DSP_Mod_Settings
             // method the caller used.
             if (!Valid(label, get != null, set != null, kind.ToString()))
                 return this;
-            Func<string> read = get;
-            Action<string> write = set;
             var opt = NewOption(kind, label, requiresRestart);
-            opt.GetText = () => read();
-            opt.SetText = value => write(value);
+            opt.GetText = () => get();
+            opt.SetText = value => set(value);
             Store(opt);
             return this;
         }

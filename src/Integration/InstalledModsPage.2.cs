@@ -557,8 +557,6 @@ namespace DSP_Mod_Settings.Integration
 
             InputField field = UiFactory.NumericField(parent, "input", ControlX + ControlWidth + 12f,
                 y + 5f, FieldWidth, SectionHeight, clamped);
-            Slider capturedSlider = slider;
-            InputField capturedField = field;
             slider.onValueChanged.AddListener(delegate (float raw)
             {
                 if (_syncing)
@@ -568,7 +566,7 @@ namespace DSP_Mod_Settings.Integration
 
                 // The field shows the value read back from the entry, not the raw slider position.
                 float written = WriteNumber(entry, raw, min, max);
-                ShowNumber(capturedField, written);
+                ShowNumber(field, written);
             });
             field.onEndEdit.AddListener(delegate (string text)
             {
@@ -583,7 +581,7 @@ namespace DSP_Mod_Settings.Integration
                     DSP_Mod_Settings_Plugin.Log.LogWarning("[ModSettings] rejected " + entry.Definition.Key
                         + ": '" + text + "'");
                     // Unparsable text is replaced with the value currently stored.
-                    ShowNumber(capturedField, ToSingle(entry.BoxedValue));
+                    ShowNumber(field, ToSingle(entry.BoxedValue));
                     return;
                 }
 
@@ -595,10 +593,10 @@ namespace DSP_Mod_Settings.Integration
                 }
 
                 float written = WriteNumber(entry, (float)parsed, min, max);
-                ShowNumber(capturedField, written);
+                ShowNumber(field, written);
                 // The slider is moved under _syncing after a typed value, so its onValueChanged
                 // does not write a second time.
-                ShowSlider(capturedSlider, written);
+                ShowSlider(slider, written);
             });
             return y + SliderRowHeight;
         }
@@ -609,7 +607,6 @@ namespace DSP_Mod_Settings.Integration
             float current = ToSingle(entry.BoxedValue);
             InputField field = UiFactory.NumericField(parent, "input", ControlX, y + 3f, FieldWidth,
                 SectionHeight, current);
-            InputField capturedField = field;
             field.onEndEdit.AddListener(delegate (string text)
             {
                 if (_syncing)
@@ -622,7 +619,7 @@ namespace DSP_Mod_Settings.Integration
                 {
                     DSP_Mod_Settings_Plugin.Log.LogWarning("[ModSettings] rejected " + entry.Definition.Key
                         + ": '" + text + "'");
-                    ShowNumber(capturedField, ToSingle(entry.BoxedValue));
+                    ShowNumber(field, ToSingle(entry.BoxedValue));
                     return;
                 }
 
@@ -636,7 +633,7 @@ namespace DSP_Mod_Settings.Integration
                 // Infinite bounds mean no clamping at all.
                 float written = WriteNumber(entry, (float)parsed, float.NegativeInfinity,
                     float.PositiveInfinity);
-                ShowNumber(capturedField, written);
+                ShowNumber(field, written);
             });
             return y + RowHeight;
         }
@@ -710,7 +707,6 @@ namespace DSP_Mod_Settings.Integration
             UiFactory.Label(parent, key, 16f, y + 4f, LabelWidth, 15, false, UiFactory.MutedColor);
             InputField field = UiFactory.TextField(parent, "input", ControlX, y + 3f, TextFieldWidth,
                 SectionHeight, Serialized(entry));
-            InputField capturedField = field;
             field.onEndEdit.AddListener(delegate (string text)
             {
                 if (_syncing)
@@ -741,7 +737,7 @@ namespace DSP_Mod_Settings.Integration
                 _syncing = true;
                 try
                 {
-                    capturedField.text = Serialized(entry);
+                    field.text = Serialized(entry);
                 }
                 finally
                 {

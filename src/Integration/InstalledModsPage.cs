@@ -669,8 +669,6 @@ namespace DSP_Mod_Settings.Integration
             InputField field = UiFactory.NumericField(parent, "input", ControlX + ControlWidth + 12f, y + 5f,
                 FieldWidth, SectionHeight, clamped, null);
 
-            Slider capturedSlider = slider;
-            InputField capturedField = field;
 
             slider.onValueChanged.AddListener(delegate(float raw)
             {
@@ -682,7 +680,7 @@ namespace DSP_Mod_Settings.Integration
                 // The field then shows what was actually stored, after clamping and any integer
                 // conversion.
                 float written = WriteNumber(entry, raw, min, max);
-                ShowNumber(capturedField, written);
+                ShowNumber(field, written);
             });
 
             // For example, with range 0..10, typing "15" stores 10 and sets both the field and the
@@ -699,7 +697,7 @@ namespace DSP_Mod_Settings.Integration
                 if (!TryParse(text, out parsed))
                 {
                     DSP_Mod_Settings_Plugin.Log.LogWarning("[ModSettings] rejected " + entry.Definition.Key + ": '" + text + "'");
-                    ShowNumber(capturedField, ToSingle(entry.BoxedValue));
+                    ShowNumber(field, ToSingle(entry.BoxedValue));
                     return;
                 }
 
@@ -711,10 +709,10 @@ namespace DSP_Mod_Settings.Integration
                 }
 
                 float written = WriteNumber(entry, (float)parsed, min, max);
-                ShowNumber(capturedField, written);
+                ShowNumber(field, written);
                 // ShowSlider raises _syncing, so this update does not make the slider's own
                 // listener write a second time.
-                ShowSlider(capturedSlider, written);
+                ShowSlider(slider, written);
             });
 
             return y + SliderRowHeight;
@@ -731,7 +729,6 @@ namespace DSP_Mod_Settings.Integration
             float current = ToSingle(entry.BoxedValue);
             InputField field = UiFactory.NumericField(parent, "input", ControlX, y + 3f, FieldWidth, SectionHeight, current, null);
 
-            InputField capturedField = field;
             field.onEndEdit.AddListener(delegate(string text)
             {
                 if (_syncing)
@@ -743,7 +740,7 @@ namespace DSP_Mod_Settings.Integration
                 if (!TryParse(text, out parsed))
                 {
                     DSP_Mod_Settings_Plugin.Log.LogWarning("[ModSettings] rejected " + entry.Definition.Key + ": '" + text + "'");
-                    ShowNumber(capturedField, ToSingle(entry.BoxedValue));
+                    ShowNumber(field, ToSingle(entry.BoxedValue));
                     return;
                 }
 
@@ -755,7 +752,7 @@ namespace DSP_Mod_Settings.Integration
                 }
 
                 float written = WriteNumber(entry, (float)parsed, float.NegativeInfinity, float.PositiveInfinity);
-                ShowNumber(capturedField, written);
+                ShowNumber(field, written);
             });
 
             return y + RowHeight;
@@ -830,7 +827,6 @@ namespace DSP_Mod_Settings.Integration
             InputField field = UiFactory.TextField(parent, "input", ControlX, y + 3f, TextFieldWidth, SectionHeight,
                 Serialized(entry), null);
 
-            InputField capturedField = field;
             field.onEndEdit.AddListener(delegate(string text)
             {
                 if (_syncing)
@@ -865,7 +861,7 @@ namespace DSP_Mod_Settings.Integration
                 _syncing = true;
                 try
                 {
-                    capturedField.text = Serialized(entry);
+                    field.text = Serialized(entry);
                 }
                 finally
                 {

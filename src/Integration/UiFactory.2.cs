@@ -1141,10 +1141,9 @@ namespace DSP_Mod_Settings.Integration
                 // The sprite shows the state, so no check graphic.
                 toggle.graphic = null;
 
-                Image capturedImage = backImage;
                 toggle.onValueChanged.AddListener(isOn =>
                 {
-                    capturedImage.sprite = isOn ? onSprite : offSprite;
+                    backImage.sprite = isOn ? onSprite : offSprite;
                 });
             }
             else

@@ -592,8 +592,8 @@ namespace DSP_Mod_Settings.Integration
             combo.allowInputText = false;
             // The DropdownCleanup component is added and given the combo's dropdownGroup while the
             // instance is still inactive.
-            DropdownCleanup worker = instance.AddComponent<DropdownCleanup>();
-            worker.Group = combo.dropdownGroup;
+            DropdownCleanup cleanup = instance.AddComponent<DropdownCleanup>();
+            cleanup.Group = combo.dropdownGroup;
             instance.SetActive(true);
             // An identity translator keeps the entries' text untouched.
             combo.SetTranslator(IdentityText);
@@ -1058,10 +1058,9 @@ namespace DSP_Mod_Settings.Integration
                 // No graphic is assigned, so Toggle fades nothing. The look comes only from the
                 // sprite swap in the listener below.
                 toggle.graphic = null;
-                Image capturedImage = box;
                 toggle.onValueChanged.AddListener(delegate(bool isOn)
                 {
-                    capturedImage.sprite = isOn ? on : off;
+                    box.sprite = isOn ? on : off;
                 });
             }
             else
