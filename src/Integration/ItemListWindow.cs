@@ -16,7 +16,7 @@ using UnityEngine.UI;
 
 namespace DSP_Mod_Settings.Integration
 {
-    // Searchable item picker for ItemDropdown / ItemList rows.
+    // Searchable item picker for the item-id rows of a settings page.
     internal static class ItemListWindow
     {
         /// <summary>

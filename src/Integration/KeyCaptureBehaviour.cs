@@ -12,7 +12,7 @@ using UnityEngine.UI;
 
 namespace DSP_Mod_Settings.Integration
 {
-    // Press-a-key capture for KeyCodeBox: one instance per capture in flight.
+    // Press-a-key capture behind the key button of a settings row.
     internal sealed class KeyCaptureBehaviour : MonoBehaviour
     {
         /// <summary>
