@@ -239,7 +239,7 @@ namespace DSP_Mod_Settings.Integration
             // Returns -1 when the stored value matches no option. That -1 is passed on as the
             // dropdown's current index.
             int current = IndexOf(options, entry.BoxedValue);
-            UIComboBox box = UiFactory.Dropdown(parent, ControlX, y, 200f, RowHeight, captions,
+            UIComboBox box = UiFactory.Dropdown(parent, ControlX, y, UiFactory.DropdownWidth, RowHeight, captions,
                 current, delegate (int index)
                 {
                     // Ignores indices outside the option list, such as -1.

@@ -323,7 +323,7 @@ namespace DSP_Mod_Settings.Integration
             }
 
             int current = IndexOf(options, entry.BoxedValue);
-            UIComboBox dropdown = UiFactory.Dropdown(parent, ControlX, y, 200f, RowHeight, items, current,
+            UIComboBox dropdown = UiFactory.Dropdown(parent, ControlX, y, UiFactory.DropdownWidth, RowHeight, items, current,
                 delegate (int index) { if (index >= 0 && index < options.Count) Write(entry, options[index]); });
 
             if (dropdown == null)

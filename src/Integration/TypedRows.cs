@@ -116,7 +116,7 @@ namespace DSP_Mod_Settings.Integration
         {
             string[] items = option.Options ?? new string[0];
             int current = Array.IndexOf(items, ReadText(option));
-            UIComboBox dropdown = UiFactory.Dropdown(parent, InstalledModsPage.ControlX, y, 200f,
+            UIComboBox dropdown = UiFactory.Dropdown(parent, InstalledModsPage.ControlX, y, UiFactory.DropdownWidth,
                 InstalledModsPage.RowHeight, items, current, delegate(int index)
                 {
                     if (index >= 0 && index < items.Length) WriteText(option, items[index]);
