@@ -96,7 +96,7 @@ namespace DSP_Mod_Settings.Patches
             newButton.anchoredPosition = new Vector2(newButton.anchoredPosition.x + 160f, newButton.anchoredPosition.y);
 
             // Removed so the caption set below is the text that stays on the button.
-            var localizer = newButton.GetComponent("Localizer") as Component;
+            var localizer = newButton.GetComponent("Localizer");
             if (localizer != null) UnityEngine.Object.Destroy(localizer);
 
             var text = newButton.GetComponentInChildren<Text>();
